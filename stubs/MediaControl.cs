@@ -37,17 +37,17 @@ public class GlobalSystemMediaTransportControlsSession(string path, string appId
 
     public Task<GlobalSystemMediaTransportControlsSessionMediaProperties> TryGetMediaPropertiesAsync()
     {
-        var track = Track(Entry(GlobalSystemMediaTransportControlsSessionManager.Load(path)));
+        var track = Track(Entry());
         return Task.FromResult(new GlobalSystemMediaTransportControlsSessionMediaProperties(
             (string?)track["title"] ?? "", (string?)track["artist"] ?? "", (string?)track["album"] ?? ""));
     }
 
     public GlobalSystemMediaTransportControlsSessionPlaybackInfo GetPlaybackInfo() =>
-        new(Enum.Parse<GlobalSystemMediaTransportControlsSessionPlaybackStatus>((string)Entry(GlobalSystemMediaTransportControlsSessionManager.Load(path))["status"]!));
+        new(Enum.Parse<GlobalSystemMediaTransportControlsSessionPlaybackStatus>((string)Entry()["status"]!));
 
     public GlobalSystemMediaTransportControlsSessionTimelineProperties GetTimelineProperties()
     {
-        var entry = Entry(GlobalSystemMediaTransportControlsSessionManager.Load(path));
+        var entry = Entry();
         return new(TimeSpan.FromMilliseconds((long?)entry["positionMs"] ?? 0), TimeSpan.FromMilliseconds((long?)Track(entry)["durationMs"] ?? 0));
     }
 
@@ -81,6 +81,8 @@ public class GlobalSystemMediaTransportControlsSession(string path, string appId
         File.WriteAllText(path, sessions.ToJsonString());
         return Task.FromResult(true);
     }
+
+    private JsonNode Entry() => Entry(GlobalSystemMediaTransportControlsSessionManager.Load(path));
 
     private JsonNode Entry(JsonArray sessions) =>
         sessions.FirstOrDefault(e => (string?)e!["appId"] == appId) ?? throw new InvalidOperationException("media session closed");

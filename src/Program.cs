@@ -148,7 +148,7 @@ internal static class Program
         // no binding at all rather than the old one.
         DisposeBoundSession();
         using var enumerator = new MMDeviceEnumerator();
-        var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+        using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
         var mgr = device.AudioSessionManager;
         var coll = mgr.Sessions;
         for (int i = 0; i < coll.Count; i++)
@@ -228,7 +228,7 @@ internal static class Program
         // the cache empty with a null needle rather than holding disposed objects.
         InvalidateMatchCache();
         using var enumerator = new MMDeviceEnumerator();
-        var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+        using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
         var mgr = device.AudioSessionManager;
         var coll = mgr.Sessions;
         for (int i = 0; i < coll.Count; i++)

@@ -139,8 +139,7 @@ internal static class Program
 
     private static void BindByMatch(JsonElement root)
     {
-        var matchRaw = root.TryGetProperty("match", out var mEl) ? mEl.GetString() : "";
-        var match = matchRaw ?? "";
+        var match = root.TryGetProperty("match", out var mEl) ? (mEl.GetString() ?? "") : "";
         if (string.IsNullOrWhiteSpace(match)) { Emit(new { @event = "error", message = "bind needs match" }); return; }
         var needle = match.ToLowerInvariant().Trim();
 
@@ -260,8 +259,7 @@ internal static class Program
 
     private static void SetVolumeByMatch(JsonElement root)
     {
-        var matchRaw = root.TryGetProperty("match", out var mEl) ? mEl.GetString() : "";
-        var match = matchRaw ?? "";
+        var match = root.TryGetProperty("match", out var mEl) ? (mEl.GetString() ?? "") : "";
         if (string.IsNullOrWhiteSpace(match)) { Emit(new { @event = "error", message = "set-volume-by-match needs match" }); return; }
         double pct = root.TryGetProperty("pct", out var pEl) ? pEl.GetDouble() : 0.0;
         pct = Math.Max(0.0, Math.Min(100.0, pct));

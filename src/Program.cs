@@ -112,8 +112,7 @@ internal static class Program
         using (var enumerator = new MMDeviceEnumerator())
         using (var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
         {
-            var mgr = device.AudioSessionManager;
-            var coll = mgr.Sessions;
+            var coll = device.AudioSessionManager.Sessions;
             for (int i = 0; i < coll.Count; i++)
             {
                 using var s = coll[i];
@@ -148,8 +147,7 @@ internal static class Program
         DisposeBoundSession();
         using var enumerator = new MMDeviceEnumerator();
         using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-        var mgr = device.AudioSessionManager;
-        var coll = mgr.Sessions;
+        var coll = device.AudioSessionManager.Sessions;
         for (int i = 0; i < coll.Count; i++)
         {
             var s = coll[i];
@@ -228,8 +226,7 @@ internal static class Program
         InvalidateMatchCache();
         using var enumerator = new MMDeviceEnumerator();
         using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-        var mgr = device.AudioSessionManager;
-        var coll = mgr.Sessions;
+        var coll = device.AudioSessionManager.Sessions;
         for (int i = 0; i < coll.Count; i++)
         {
             var s = coll[i];
